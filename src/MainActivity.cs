@@ -2,6 +2,8 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
+using CommunityToolkit.Mvvm.Messaging;
+using MetaMaxx.Services;
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -109,6 +111,18 @@ public class MainActivity : MauiAppCompatActivity
                 using Stream? androidStream = this.ContentResolver?.OpenInputStream(uri);
                 if (androidStream != null)
                 {
+                    // A catalogue opened with the app is copied into the cache and handed to the
+                    // page, which imports it.
+                    if (System.IO.Path.GetExtension(guidFName) == ".db")
+                    {
+                        string dbPath = System.IO.Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, guidFName);
+                        using (var dbFile = File.Create(dbPath))
+                        {
+                            await androidStream.CopyToAsync(dbFile);
+                        }
+                        WeakReferenceMessenger.Default.Send(new DatabaseImportedMessage(dbPath));
+                        return;
+                    }
                     // Ensure the invocation happens on the main UI thread to update bound properties safely
                     await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(async () =>
                     {

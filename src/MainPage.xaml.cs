@@ -102,19 +102,19 @@ namespace MetaMaxx
                 var currentFolder = _dbService.GetFolderById(folderId.Value);
                 CurrentPathLabel.Text = currentFolder?.Name ?? "Неизвестная папка";
             }
-            // The widest name plus 2, the length of the icon prefix, sets the padding width. With
-            // names of 5 and 9 characters, maxLength is 11, so the 5-character name gets 4
-            // trailing spaces.
+            // The widest name plus 3, the length of the icon prefix ("📁 " is a surrogate pair and a
+            // space), sets the padding width. With names of 5 and 9 characters, maxLength is 12,
+            // so the 5-character name gets 4 trailing spaces.
             int maxLength = 0;
             foreach (var item in items)
             {
                 if (item is FolderItem folder)
                 {
-                    maxLength = Math.Max(maxLength, (folder.Name.Length + 2));
+                    maxLength = Math.Max(maxLength, (folder.Name.Length + 3));
                 }
                 else if (item is FileItem file)
                 {
-                    maxLength = Math.Max(maxLength, (file.OriginalFName.Length + 2));
+                    maxLength = Math.Max(maxLength, (file.OriginalFName.Length + 3));
                 }
             }
             foreach (var item in items)
@@ -241,10 +241,9 @@ namespace MetaMaxx
                         {
                             targetConnection.Open();
 
-                            // Folders are copied and committed in their own transaction before
-                            // Files, so file rows always point at folders that already exist. A
-                            // failure while copying files leaves the new folders committed with
-                            // the Files table empty.
+                            // Folders and Files are replaced in one transaction, Folders first
+                            // so file rows point at folders that already exist; a failure in
+                            // either leaves the catalogue as it was.
                             using (var transaction = targetConnection.BeginTransaction())
                             {
                                 // Files are cleared before Folders so that rows referring to a
@@ -289,10 +288,6 @@ namespace MetaMaxx
                                     }
                                 }
 
-                                transaction.Commit();
-                            }
-                            using (var transaction = targetConnection.BeginTransaction())
-                            {
                                 using (var filesCommand = new SqliteCommand(
                                     "SELECT id, folder_id, messenger_url, OriginalFName, GUIDFName, AESKey  FROM Files ORDER BY id", sourceConnection))
                                 using (var reader = filesCommand.ExecuteReader())
@@ -321,13 +316,10 @@ namespace MetaMaxx
                                         while (reader.Read())
                                         {
                                             insertCommand.Parameters["@id"].Value = reader.GetInt32(idOrdinal);
-                                            // folder_id and AESKey are read without a NULL check,
-                                            // so a source row with either one empty throws, and
-                                            // the error alert reports it.
-                                            insertCommand.Parameters["@folderId"].Value = reader.GetInt32(folderIdOrdinal);
+                                            insertCommand.Parameters["@folderId"].Value = reader.IsDBNull(folderIdOrdinal) ? DBNull.Value : reader.GetInt32(folderIdOrdinal);
                                             insertCommand.Parameters["@OriginalFName"].Value = reader.GetString(OriginalFNameOrdinal);
                                             insertCommand.Parameters["@GUIDFName"].Value = reader.GetString(GUIDFNameOrdinal);
-                                            insertCommand.Parameters["@AESKey"].Value = reader.GetString(AESKeyOrdinal);
+                                            insertCommand.Parameters["@AESKey"].Value = reader.IsDBNull(AESKeyOrdinal) ? DBNull.Value : reader.GetString(AESKeyOrdinal);
                                             insertCommand.Parameters["@messengerUrl"].Value =
                                                                                     !reader.IsDBNull(messengerUrlOrdinal) ? reader.GetString(messengerUrlOrdinal) : DBNull.Value;
                                             insertCommand.ExecuteNonQuery();
@@ -338,7 +330,7 @@ namespace MetaMaxx
                                 transaction.Commit();
                             }
 
-                            // Success is reported only after both transactions have committed.
+                            // Success is reported only after the transaction has committed.
                             await Shell.Current.DisplayAlert("Успех", "Данные успешно импортированы", "OK");
                         }
                     }
