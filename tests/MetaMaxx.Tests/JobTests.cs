@@ -92,7 +92,7 @@ public sealed class JobTests : IDisposable
     public void TappedFileOpensItsLinkAfterTheHintForAnArchive()
     {
         _device.Screen.Tap(3);
-        Assert.Equal([$"LAUNCH https://max.example/c/1"], _device.TakeEvents());
+        Assert.Equal(["LAUNCH https://max.example/c/1"], _device.TakeEvents());
         Assert.Equal($"Тапните на файл с именем {BootedPhone.BookGuid}", _device.Screen.Overlay);
 
         _device.Screen.Tap(1);
