@@ -5,7 +5,8 @@ using MetaMaxx;
 
 var folder = Path.GetFullPath(args.Length > 0 ? args[0] : "device");
 using var phone = new Phone(folder, Console.WriteLine);
-Console.WriteLine($"Device folder {folder}; commands: screen, tap N, back, search [TEXT], import [PATH], view URI");
+const string Usage = "commands: screen, tap N, back, search [TEXT], import [PATH], view URI";
+Console.WriteLine($"Device folder {folder}; {Usage}");
 phone.Start<MainApplication, MainActivity>();
 Console.Write(phone.Screen);
 while (Console.ReadLine() is { } line)
@@ -35,7 +36,7 @@ while (Console.ReadLine() is { } line)
             phone.View(argument);
             break;
         default:
-            Console.WriteLine("commands: screen, tap N, back, search [TEXT], import [PATH], view URI");
+            Console.WriteLine(Usage);
             continue;
     }
     Console.Write(phone.Screen);
