@@ -131,9 +131,10 @@ public class MainActivity : MauiAppCompatActivity
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Defensive swallow so the platform never crashes
+            // A file that cannot be read is reported to the user instead of being dropped.
+            await Microsoft.Maui.Controls.Shell.Current.DisplayAlert("Ошибка", $"Не удалось открыть файл: {ex.Message}", "OK");
         }
     }
 }
