@@ -562,10 +562,9 @@ namespace MetaMaxx
                     return;
                 }
 
-                byte[] decryptedBytes = null;
                 // Unpacking runs off the main thread so the loading overlay keeps animating; the
                 // result comes back here before any UI work.
-                decryptedBytes = await Task.Run(() => DecryptBytesMobile(encryptedBytes, AESKey));
+                byte[] decryptedBytes = await Task.Run(() => DecryptBytesMobile(encryptedBytes, AESKey));
                 if (decryptedBytes == null || decryptedBytes.Length == 0)
                 {
                     await MainThread.InvokeOnMainThreadAsync(async () =>
@@ -575,16 +574,14 @@ namespace MetaMaxx
                     });
                     return;
                 }
-                string cacheDir = FileSystem.CacheDirectory;
-                string originalFileName = OriginalFName;
-                string cacheRoot = Path.GetFullPath(cacheDir);
+                string cacheRoot = Path.GetFullPath(FileSystem.CacheDirectory);
                 string cacheRootWithSeparator = Path.EndsInDirectorySeparator(cacheRoot)
                     ? cacheRoot
                     : cacheRoot + Path.DirectorySeparatorChar;
                 // GetFullPath collapses "." and ".." segments, and Path.Combine returns the second
                 // part alone when it is rooted, so the check below must run on this normalised
                 // result and not on the raw name.
-                string targetPath = Path.GetFullPath(Path.Combine(cacheRoot, originalFileName));
+                string targetPath = Path.GetFullPath(Path.Combine(cacheRoot, OriginalFName));
                 if (!targetPath.StartsWith(cacheRootWithSeparator, StringComparison.Ordinal))
                 {
                     // The target name comes from the catalogue database, so a name holding ".." or
