@@ -472,7 +472,7 @@ namespace MetaMaxx
                 FileSystem.CacheDirectory,
                 Guid.NewGuid().ToString() + ".7z"
             );
-            string tempFilePath = Path.Combine(
+            string tempDirectoryPath = Path.Combine(
                 FileSystem.CacheDirectory,
                 Guid.NewGuid().ToString()
             );
@@ -480,7 +480,7 @@ namespace MetaMaxx
             {
                 File.WriteAllBytes(sourceFilePath, data);
 
-                Directory.CreateDirectory(tempFilePath);
+                Directory.CreateDirectory(tempDirectoryPath);
                 var options = new ReaderOptions
                 {
                     Password = key,
@@ -492,14 +492,14 @@ namespace MetaMaxx
                     // recreates any folders a file's own path needs.
                     foreach (var entry in archive.Entries.Where(e => !e.IsDirectory))
                     {
-                        entry.WriteToDirectory(tempFilePath, new ExtractionOptions
+                        entry.WriteToDirectory(tempDirectoryPath, new ExtractionOptions
                         {
                             ExtractFullPath = true,
                             Overwrite = true
                         });
                     }
                 }
-                var extractedFiles = Directory.GetFiles(tempFilePath, "*", SearchOption.AllDirectories);
+                var extractedFiles = Directory.GetFiles(tempDirectoryPath, "*", SearchOption.AllDirectories);
                 if (extractedFiles.Length > 0)
                 {
                     // Only the first extracted file is returned; when the archive holds several,
@@ -523,8 +523,8 @@ namespace MetaMaxx
                 {
                     if (File.Exists(sourceFilePath))
                         File.Delete(sourceFilePath);
-                    if (Directory.Exists(tempFilePath))
-                        Directory.Delete(tempFilePath, true);
+                    if (Directory.Exists(tempDirectoryPath))
+                        Directory.Delete(tempDirectoryPath, true);
                 }
                 catch { }
             }
